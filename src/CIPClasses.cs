@@ -7,6 +7,18 @@ namespace LibEtherNetIPV2
 
     public class CipRequest : RequestPath
     {
+        public enum Services : byte
+        {
+            GetAttributeAll = 0x01,
+            GetAttributeSigle = 0x0E,
+            SetAttributeSingle = 0x10
+        }
+
+        public enum ElectronicKeyFormat : byte
+        {
+            Format4 = 4
+        }
+
         public void setService(byte serviceCode)
         {
             cip_service_code = serviceCode;
@@ -82,6 +94,12 @@ namespace LibEtherNetIPV2
 
     //------------ CommonPacketFormatClass ---------------------------
     //
+
+    public static class CpfItem
+    {
+        // Connected data item, as CyclicProducer and Messages write it
+        public const ushort Transport_Type_Class_1 = 0xB1;
+    }
 
     public class CommonPacketFormat
     {

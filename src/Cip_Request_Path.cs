@@ -184,14 +184,22 @@ namespace LibEtherNetIPV2
 			addLogicalSegment(0x09);
 			cip_request_path += Serialize.pack_usint(0);
 		}
-		public void addMemberIdSegment32Bit() { addLogicalSegment(0x0A); }
+		public void addMemberIdSegment32Bit()
+		{
+			addLogicalSegment(0x0A);
+			cip_request_path += Serialize.pack_usint(0);
+		}
 		public void addConnectionPointSegment8Bit() { addLogicalSegment(0x0C); }
 		public void addConnectionPointSegment16Bit()
 		{
 			addLogicalSegment(0x0D);
 			cip_request_path += Serialize.pack_usint(0);
 		}
-		public void addConnectionPointSegment32Bit() { addLogicalSegment(0x0E); }
+		public void addConnectionPointSegment32Bit()
+		{
+			addLogicalSegment(0x0E);
+			cip_request_path += Serialize.pack_usint(0);
+		}
 		public void addAttributeIdSegment8Bit() { addLogicalSegment(0x10); }
 		public void addAttributeIdSegment16Bit()
 		{

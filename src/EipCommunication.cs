@@ -311,7 +311,7 @@ namespace LibEtherNetIPV2
                 Socket.EndConnect(result);
 
                 EncapsulationHeader e = new EncapsulationHeader();
-                e.Command = (UInt16)Pccc.EncapsulationCommand.RegisterSession;
+                e.Command = (UInt16)EncapsulationHeader.EncapsulationHeaderCommand.RegisterSession;
                 e.Length = 4;
                 e.Status = 0;
                 e.Options = 0;
@@ -391,11 +391,11 @@ namespace LibEtherNetIPV2
 
             public void sendData(string data)
             {
-                send(data, (UInt16)Pccc.EncapsulationCommand.SendRRData);
+                send(data, (UInt16)EncapsulationHeader.EncapsulationHeaderCommand.SendRRData);
             }
             public void sendUnitData(string data)
             {
-                send(data, (UInt16)Pccc.EncapsulationCommand.SendUnitData);
+                send(data, (UInt16)EncapsulationHeader.EncapsulationHeaderCommand.SendUnitData);
             }
 
             public string ReceiveRaw()
@@ -438,7 +438,7 @@ namespace LibEtherNetIPV2
                 if (SessionId != 0)
                 {
                     EncapsulationHeader header = new EncapsulationHeader();
-                    header.Command = (UInt16)Pccc.EncapsulationCommand.UnregisterSession;
+                    header.Command = (UInt16)EncapsulationHeader.EncapsulationHeaderCommand.UnRegisterSession;
                     header.Length = 0;
                     header.Status = 0;
                     header.Options = 0;
@@ -527,7 +527,7 @@ namespace LibEtherNetIPV2
                 prot.Connect(new MyTlsClient(clientCertChain, clientPrivateKey));
 
                 EncapsulationHeader er = new EncapsulationHeader();
-                er.Command = (UInt16)Pccc.EncapsulationCommand.RegisterSession;
+                er.Command = (UInt16)EncapsulationHeader.EncapsulationHeaderCommand.RegisterSession;
                 er.Length = 4;
                 er.Status = 0;
                 er.Options = 0;
@@ -606,11 +606,11 @@ namespace LibEtherNetIPV2
 
             public void sendData(string data)
             {
-                send(data, (UInt16)Pccc.EncapsulationCommand.SendRRData);
+                send(data, (UInt16)EncapsulationHeader.EncapsulationHeaderCommand.SendRRData);
             }
             public void sendUnitData(string data)
             {
-                send(data, (UInt16)Pccc.EncapsulationCommand.SendUnitData);
+                send(data, (UInt16)EncapsulationHeader.EncapsulationHeaderCommand.SendUnitData);
             }
             public string receiveData(out UInt16 encapStatus)
             {
@@ -646,7 +646,7 @@ namespace LibEtherNetIPV2
             {
 
                 EncapsulationHeader header = new EncapsulationHeader();
-                header.Command = (UInt16)Pccc.EncapsulationCommand.UnregisterSession;
+                header.Command = (UInt16)EncapsulationHeader.EncapsulationHeaderCommand.UnRegisterSession;
                 header.Length = 0;
                 header.Status = 0;
                 header.Options = 0;

@@ -17,6 +17,10 @@ namespace LibEtherNetIPV2
             SendUnitData = 0x70 
         }
 
+        public const ushort LIST_SERVICES = (ushort)EncapsulationHeaderCommand.ListServices;
+        public const ushort LIST_IDENTITY = (ushort)EncapsulationHeaderCommand.ListIdentity;
+        public const ushort LIST_INTERFACES = (ushort)EncapsulationHeaderCommand.ListInterfaces;
+
         public ushort       Command = 0;
         public ushort		Length = 0;
         /// <summary>
