@@ -1047,12 +1047,15 @@ namespace LibEtherNetIPV2
             uclient_socket.SendTimeout = sendReceiveTimeout;
         }
 
+        // The address that send() broadcasts to
+        public IPAddress BroadcastAddress = IPAddress.Broadcast;
+
         public void send(string data)
         {
             byte[] sData = Serialize.stringToByteArray(data);
             if (uclient_socket.SocketType == SocketType.Dgram)
             {
-                uclient_socket.SendTo(sData, new IPEndPoint(IPAddress.Broadcast, 44818));
+                uclient_socket.SendTo(sData, new IPEndPoint(BroadcastAddress, 44818));
             }
         }
         public void sendTo(string data, string remoteIp)

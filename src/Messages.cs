@@ -450,7 +450,7 @@ namespace LibEtherNetIPV2
             cpf.Parse(msg);
 
             items = new List<string>();
-            while ((msg = cpf.GetDataByItemIndex(0)) != null)
+            for (int index = 0; (msg = cpf.GetDataByItemIndex(index)) != null; index++)
             {
                 items.Add(msg);
             }
