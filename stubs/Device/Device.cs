@@ -1,8 +1,9 @@
 // Plain stand-in for an EtherNet/IP device (adapter), for the tests and the example; it is not a
 // real device. On its own loopback address it answers discovery on UDP 44818, runs encapsulation
-// sessions on TCP 44818 with a small CIP object table (Identity, one assembly, Forward Open and
-// Forward Close), and echoes class 1 I/O on UDP 2222. It answers with the library's own
-// device-side code where that exists.
+// sessions on TCP 44818 (and in TLS on TCP 2221) with a small CIP object table (Identity, one
+// assembly, Forward Open and Forward Close), echoes class 1 I/O on UDP 2222, and takes both over
+// DTLS on UDP 2221 (DeviceSecure.cs). It answers with the library's own device-side code where
+// that exists.
 //
 //     mono Device.exe <its loopback address> [product name]
 using System;
@@ -16,7 +17,7 @@ using LibEtherNetIPV2;
 
 namespace Stubs
 {
-    public class Device
+    public partial class Device
     {
         public const ushort VendorId = 0x011B;
         public const ushort DeviceType = 0x0C;
@@ -78,14 +79,24 @@ namespace Stubs
             Socket io = Udp(new IPEndPoint(own, 2222));
             Run(() => Serve(io, io, packet => IoEcho(packet), 2222));
 
-            var listener = new TcpListener(own, 44818);
+            Listen(new IPEndPoint(own, 44818), stream => stream);
+            StartSecure(own);
+        }
+
+        /// <summary>
+        /// Runs an encapsulation session for each TCP connection, on the stream that open makes of
+        /// it.
+        /// </summary>
+        void Listen(IPEndPoint endPoint, Func<Stream, Stream> open)
+        {
+            var listener = new TcpListener(endPoint);
             listener.Start();
-            Run(() => { while (true) { TcpClient client = listener.AcceptTcpClient(); Run(() => Session(client.GetStream())); } });
+            Run(() => { while (true) { TcpClient client = listener.AcceptTcpClient(); Run(() => Session(open(client.GetStream()))); } });
         }
 
         static void Run(ThreadStart body)
         {
-            new Thread(body) { IsBackground = true }.Start();
+            new Thread(() => { try { body(); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
 
         static Socket Udp(IPEndPoint endPoint)
@@ -208,9 +219,6 @@ namespace Stubs
                     byte[] bytes = Serialize.stringToByteArray(header.serialize() + reply);
                     stream.Write(bytes, 0, bytes.Length);
                 }
-            }
-            catch (IOException)
-            {
             }
             finally
             {
