@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using LibEtherNetIPV2;
@@ -37,7 +38,7 @@ namespace Stubs
                     int n = dtls.ReceiveFrom(buffer, ref sender);
                     Socket peer = Udp(new IPEndPoint(own, 2221));
                     peer.Connect(sender);
-                    var transport = new PeerTransport(peer, Serialize.stringToByteArray(Serialize.byteArrayToString(buffer, n)));
+                    var transport = new PeerTransport(peer, buffer.Take(n).ToArray());
                     Run(() => DtlsSession(transport));
                 }
             });
