@@ -77,7 +77,7 @@ namespace Stubs
             Run(() => Serve(broadcast, discovery, Discovery));
 
             Socket io = Udp(new IPEndPoint(own, 2222));
-            Run(() => Serve(io, io, packet => IoEcho(packet), 2222));
+            Run(() => Serve(io, io, IoEcho, 2222));
 
             Listen(new IPEndPoint(own, 44818), stream => stream);
             StartSecure(own);
@@ -148,8 +148,9 @@ namespace Stubs
                     var cpf = new CommonPacketFormat();
                     foreach (string name in Interfaces)
                         cpf.AddItem(0x0001, (ushort)name.Length, name);
-                    header.Length = (ushort)cpf.serialize().Length;
-                    return header.serialize() + cpf.serialize();
+                    string items = cpf.serialize();
+                    header.Length = (ushort)items.Length;
+                    return header.serialize() + items;
             }
             return null;
         }
