@@ -25,6 +25,7 @@ namespace LibEtherNetIPV2
         bool fSuspend = false;
         Thread sender = null;
         int packet_interval = 0;
+        Timer productionTimer;
         // Target of produce
         string sTargetip = null;
         int port = 0;
@@ -121,9 +122,8 @@ namespace LibEtherNetIPV2
 
             if (fGenSeqCnt)
             {
-                // seqCnt is written as 4 bytes here and only changes through IncrementSeqCnt,
-                // never by building a packet.
-                sb.Append(Serialize.pack_udint(seqCnt));
+                // seqCnt only changes through IncrementSeqCnt, never by building a packet.
+                sb.Append(Serialize.pack_uint(seqCnt));
             }
 
             // Produce controller type990 has the concept of Run/Idle messages. So when we have it, we
@@ -178,8 +178,8 @@ namespace LibEtherNetIPV2
 
         public void SetPacketInterval(int packet_interval)
         {
-            // The running timer was created with the old interval and is not changed by this call.
             this.packet_interval = packet_interval;
+            productionTimer?.Change(packet_interval, packet_interval);
         }
 
         public void SuspendProduction(bool fSuspend)
@@ -204,7 +204,7 @@ namespace LibEtherNetIPV2
             autoEvent = new AutoResetEvent(false);
             // The timer only signals the event; sending happens on this thread, so a slow send
             // delays the next packet rather than overlapping it.
-            Timer productionTimer = new Timer(ProductionTimerElapsed, autoEvent, packet_interval, packet_interval);
+            productionTimer = new Timer(ProductionTimerElapsed, autoEvent, packet_interval, packet_interval);
 
 
             while (this.fRun)

@@ -24,7 +24,7 @@ namespace LibEtherNetIPV2
                     return "Incorrect data";
                 case 0x0064:
                     return "Invalid session";
-                case 0x0066:
+                case 0x0065:
                     return "Invalid length";
                 case 0x0069:
                     return "Unsupported protocol version";
@@ -32,7 +32,7 @@ namespace LibEtherNetIPV2
                     return "Not allowed on this port";
                 // These three values share the default text on purpose, so they give the same
                 // result as any unlisted value.
-                case 0x0065:
+                case 0x0066:
                 case 0x0067:
                 case 0x0068:
                 default:

@@ -176,12 +176,13 @@ namespace LibEtherNetIPV2.Tests
             eipComm.CreateIoSocketReceive("127.0.0.1", 2222);
             var consumer = new CyclicConsumer(eipComm.receiveIO, "consumer", null);
             consumer.StartInactivityTimer(1000);
-            var producer = new CyclicProducer(eipComm, null, null, "producer", null, 20, "127.0.0.6", 2222, 0x55, true, false);
+            var producer = new CyclicProducer(eipComm, null, null, "producer", null, 20, "127.0.0.6", 2222, 0x55, true, true);
             producer.setData("\x01\x02");
 
-            Assert.True(Devices.Eventually(() => consumer.getDataItem() == Serialize.pack_udint(0) + "\x01\x02"));
+            Assert.True(Devices.Eventually(() => consumer.getDataItem() == Serialize.pack_uint(0) + Serialize.pack_udint(0) + "\x01\x02"));
             producer.SetRunIdle(true);
-            Assert.True(Devices.Eventually(() => consumer.getDataItem() == Serialize.pack_udint(1) + "\x01\x02"));
+            producer.IncrementSeqCnt();
+            Assert.True(Devices.Eventually(() => consumer.getDataItem() == Serialize.pack_uint(1) + Serialize.pack_udint(1) + "\x01\x02"));
 
             producer.SuspendProduction(true);
             Thread.Sleep(100);
@@ -194,6 +195,19 @@ namespace LibEtherNetIPV2.Tests
             producer.Dispose();
             consumer.Join();
             eipComm.CloseIoSocketReceive();
+        }
+
+        [Fact]
+        public void SetPacketIntervalChangesARunningProducer()
+        {
+            int sent = 0;
+            var producer = new CyclicProducer(null, (data, host, port) => Interlocked.Increment(ref sent), null, "interval", () => "",
+                                              10000, "127.0.0.1", 2222, 1, false, false);
+            Thread.Sleep(200);
+            producer.SetPacketInterval(20);
+
+            Assert.True(Devices.Eventually(() => sent >= 5));
+            producer.Dispose();
         }
 
         [Fact]

@@ -13,7 +13,8 @@ namespace LibEtherNetIPV2.Tests
         public void EncapsulationAndGeneralStatusTexts()
         {
             Assert.Equal("Invalid session", StatusCodes.GetEncapsulationStatusDescription(0x64));
-            Assert.Equal("Unknown status code", StatusCodes.GetEncapsulationStatusDescription(0x65));
+            Assert.Equal("Invalid length", StatusCodes.GetEncapsulationStatusDescription(0x65));
+            Assert.Equal("Unknown status code", StatusCodes.GetEncapsulationStatusDescription(0x66));
             Assert.Equal("Attribute not supported", StatusCodes.GetCipGeneralStatusDescription(0x14));
             Assert.Equal("Unknown status code", StatusCodes.GetCipGeneralStatusDescription(0x2F));
         }
