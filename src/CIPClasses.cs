@@ -121,8 +121,7 @@ namespace LibEtherNetIPV2
         public bool Parse(string stream)
         {
             items.Clear();
-            // Two bytes are needed for the item count; the items themselves are not length-checked
-            // before slicing.
+            // Two bytes are needed for the item count, and each item's data must fit in what is left.
             if (stream.Length < 2) return false;        // Not enough data
 
             ushort itemsInPacket = Serialize.unpack_uint(ref stream);
@@ -131,7 +130,7 @@ namespace LibEtherNetIPV2
                 Item item = new Item();
                 item.TypeId = Serialize.unpack_uint(ref stream);
                 item.Length = Serialize.unpack_uint(ref stream);
-
+                if (stream.Length < item.Length) return false;        // Not enough data
 
                 // Remove this data from the original packet
                 item.Data       = stream.Substring(0, item.Length);

@@ -105,6 +105,7 @@ namespace LibEtherNetIPV2
             if (timer != null)
             {
                 timer.Stop();
+                timer.Dispose();
                 timer = null;
             }
         }

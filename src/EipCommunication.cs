@@ -93,7 +93,6 @@ namespace LibEtherNetIPV2
                 timeoutMultiplier = 2;
                 connectionSerialNumber = (UInt16)(new Random()).Next();
                 connectionId_ot = 0;
-                connectionSerialNumber = 0;
                 fConnected = false;
                 seqCnt = 0;
             }
@@ -540,11 +539,13 @@ namespace LibEtherNetIPV2
                 byte[] stream_buf = Serialize.stringToByteArray(sra);
                 IAsyncResult result = prot.Stream.BeginWrite(stream_buf, 0, stream_buf.Length, null, null);
                 bool success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(sendReceiveTimeout));
-                prot.Stream.EndWrite(result);
                 if (!success)
                 {
+                    tcpClient.Close();
+                    try { prot.Stream.EndWrite(result); } catch (Exception) { }
                     throw new SocketException((int)SocketError.TimedOut);
                 }
+                prot.Stream.EndWrite(result);
             }
 
             public void ReceiveConnectResponse()
@@ -554,12 +555,14 @@ namespace LibEtherNetIPV2
                 byte[] receiveBuffer = new byte[MAX_MSG_SIZE];
                 IAsyncResult result = prot.Stream.BeginRead(receiveBuffer, 0, MAX_MSG_SIZE, null, null);
                 bool success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(sendReceiveTimeout));
-                int nRecv = prot.Stream.EndRead(result);
-                Array.Resize(ref receiveBuffer, nRecv);
                 if (!success)
                 {
+                    tcpClient.Close();
+                    try { prot.Stream.EndRead(result); } catch (Exception) { }
                     throw new SocketException((int)SocketError.TimedOut);
                 }
+                int nRecv = prot.Stream.EndRead(result);
+                Array.Resize(ref receiveBuffer, nRecv);
 
 
                 string sRecv = Serialize.byteArrayToString(receiveBuffer);
@@ -597,11 +600,13 @@ namespace LibEtherNetIPV2
                 byte[] srArray = Serialize.stringToByteArray(sr);
                 IAsyncResult result = prot.Stream.BeginWrite(srArray, 0, srArray.Length, null, null);
                 bool success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(sendReceiveTimeout));
-                prot.Stream.EndWrite(result);
                 if (!success)
                 {
+                    tcpClient.Close();
+                    try { prot.Stream.EndWrite(result); } catch (Exception) { }
                     throw new SocketException((int)SocketError.TimedOut);
                 }
+                prot.Stream.EndWrite(result);
             }
 
             public void sendData(string data)
@@ -617,13 +622,16 @@ namespace LibEtherNetIPV2
                 byte[] receiveBuffer = new byte[MAX_MSG_SIZE];
                 IAsyncResult result = prot.Stream.BeginRead(receiveBuffer, 0, MAX_MSG_SIZE, null, null);
                 bool success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(sendReceiveTimeout));
-                int nRecv = prot.Stream.EndRead(result);
-                Array.Resize(ref receiveBuffer, nRecv);
-
                 if (!success)
                 {
+                    // The stream stays held until EndRead, so the connection is closed to end the
+                    // pending read first.
+                    tcpClient.Close();
+                    try { prot.Stream.EndRead(result); } catch (Exception) { }
                     throw new SocketException((int)SocketError.TimedOut);
                 }
+                int nRecv = prot.Stream.EndRead(result);
+                Array.Resize(ref receiveBuffer, nRecv);
 
                 string sRecv = Serialize.byteArrayToString(receiveBuffer);
 
@@ -657,11 +665,13 @@ namespace LibEtherNetIPV2
                 byte[] serializedUnregisterHeaderAsArray = Serialize.stringToByteArray(serializedUnregisterHeader);
                 IAsyncResult result = prot.Stream.BeginWrite(serializedUnregisterHeaderAsArray, 0, serializedUnregisterHeaderAsArray.Length, null, null);
                 bool success = result.AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(sendReceiveTimeout));
-                prot.Stream.EndWrite(result);
                 if (!success)
                 {
+                    tcpClient.Close();
+                    try { prot.Stream.EndWrite(result); } catch (Exception) { }
                     throw new SocketException((int)SocketError.TimedOut);
                 }
+                prot.Stream.EndWrite(result);
 
                 prot.Close();
                 tcpClient.Close();
@@ -1071,9 +1081,10 @@ namespace LibEtherNetIPV2
         public string receiveReply()
         {
             byte[] receiveBuffer = new byte[MAX_MSG_SIZE];
+            int nRecv = 0;
             try
             {
-                int nRecv = uclient_socket.Receive(receiveBuffer, SocketFlags.None);
+                nRecv = uclient_socket.Receive(receiveBuffer, SocketFlags.None);
             }
             catch (SocketException e)
             {
@@ -1083,6 +1094,7 @@ namespace LibEtherNetIPV2
                     return null;
                 }
             }
+            Array.Resize(ref receiveBuffer, nRecv);
             return Serialize.byteArrayToString(receiveBuffer);
         }
 

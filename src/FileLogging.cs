@@ -17,6 +17,11 @@ namespace LibEtherNetIPV2
         private FileStream fileStream;
 
         /// <summary>
+        /// Writers lock this rather than fileStream, which truncation replaces.
+        /// </summary>
+        private readonly object fileLock = new object();
+
+        /// <summary>
         /// 20 * 1024 * 1024 bytes.
         /// </summary>
         private const int MAX_LOGFILE_SIZE = 20971520;
@@ -62,7 +67,7 @@ namespace LibEtherNetIPV2
 
             try
             {
-                lock (fileStream)
+                lock (fileLock)
                 {
                     // FFF drops trailing zeros, so timestamps vary in width, e.g. 12:00:01.5 vs
                     // 12:00:01.523.
@@ -90,6 +95,8 @@ namespace LibEtherNetIPV2
             }
             catch (Exception ex)
             {
+                // The failed stream is closed so its handle is released; closing may fail as well.
+                try { fileStream.Close(); } catch (Exception) { }
                 MessageBox.Show("Unexpected exception writing to logfile: logging will be disabled ... " + Environment.NewLine + ex.ToString());
                 // Clearing the field makes every later call return at once.
                 fileStream = null;

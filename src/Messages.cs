@@ -239,12 +239,9 @@ namespace LibEtherNetIPV2
             byte reserved0 = Serialize.unpack_usint(ref stream);
             byte reserved1 = Serialize.unpack_usint(ref stream);
             byte reserved2 = Serialize.unpack_usint(ref stream);
-            // The packed rate is divided by 1000 here, while the builder packs rate_ot and rate_to
-            // unchanged, so a build/parse round trip does not return the same value (10000 becomes
-            // 10).
-            rate_ot = Serialize.unpack_udint(ref stream) / 1000;
+            rate_ot = Serialize.unpack_udint(ref stream);
             ushort cp_b_ot = Serialize.unpack_uint(ref stream);
-            rate_to = Serialize.unpack_udint(ref stream) / 1000;
+            rate_to = Serialize.unpack_udint(ref stream);
             ushort cp_b_to = Serialize.unpack_uint(ref stream);
             byte tc_b = Serialize.unpack_usint(ref stream);
             byte size_cp = Serialize.unpack_usint(ref stream);

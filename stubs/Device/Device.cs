@@ -372,9 +372,9 @@ namespace Stubs
 
             otConnId = nextConnectionId++;
             connections[serial] = new[] { otConnId, toConnId };
-            // the parser gives the rates in ms; the reply carries the actual RPIs in microseconds
+            // the reply carries the requested RPIs as the actual ones
             return Serialize.pack_udint(otConnId) + Serialize.pack_udint(toConnId) + Serialize.pack_uint(serial) + Serialize.pack_uint(vendor)
-                 + Serialize.pack_udint(origSerial) + Serialize.pack_udint(rateOt * 1000) + Serialize.pack_udint(rateTo * 1000)
+                 + Serialize.pack_udint(origSerial) + Serialize.pack_udint(rateOt) + Serialize.pack_udint(rateTo)
                  + Serialize.pack_usint(0) + Serialize.pack_usint(0);
         }
 

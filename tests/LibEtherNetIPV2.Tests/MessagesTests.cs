@@ -73,7 +73,7 @@ namespace LibEtherNetIPV2.Tests
             string data = request.Substring(2 + request[1] * 2);
 
             Assert.True(msg.Parse_ForwardOpenRequest(ref data, out bool isServer, out Messages.Trigger trigger, out Messages.TransportType ttypeOt,
-                out Messages.TransportType ttypeTo, out Messages.Priority prioOt, out Messages.Priority prioTo, out _, out _,
+                out Messages.TransportType ttypeTo, out Messages.Priority prioOt, out Messages.Priority prioTo, out uint rateOt, out uint rateTo,
                 out uint sizeOt, out uint sizeTo, out bool fixedOt, out bool fixedTo, out bool ownerOt, out bool ownerTo, out byte[] path,
                 out byte multiplier, out Messages.TransportClass tclass, out ushort serialNumber, out uint otConnId, out uint toConnId,
                 out ushort vendorId, out uint origSerial));
@@ -84,6 +84,7 @@ namespace LibEtherNetIPV2.Tests
                                         Messages.TransportClass.Class1, (ushort)0x4242, 0u, (ushort)0x011B, 0x12345678u },
                          new object[] { isServer, trigger, ttypeOt, ttypeTo, prioOt, prioTo, sizeOt, sizeTo, fixedOt, fixedTo, ownerOt, ownerTo,
                                         multiplier, tclass, serialNumber, otConnId, vendorId, origSerial });
+            Assert.Equal(new[] { 10000u, 20000u }, new[] { rateOt, rateTo });
             Assert.NotEqual(0u, toConnId);
             Assert.Equal(new byte[] { 0x20, 0x04, 0x24, 0x64 }, path);
         }

@@ -72,6 +72,17 @@ namespace LibEtherNetIPV2.Tests
 
             Assert.Equal(Device.Interfaces, new SimpleScanner().ListInterfaces(eipComm, "127.0.0.1", "127.0.0.2", 1));
         }
+
+        [Fact]
+        public void ReceiveReplyGivesOnlyTheReceivedDatagram()
+        {
+            Devices.At("127.0.0.2", "Device A");
+            eipComm.SetTimeouts(2000);
+            eipComm.CreateInboundConnections("127.0.0.1");
+            eipComm.sendTo(new Messages().ListServicesRequest(), "127.0.0.2");
+
+            Assert.Equal(new Messages().ListServicesResponse(), eipComm.receiveReply());
+        }
     }
 
     // Job 4: explicit messaging over a TCP session.
@@ -153,10 +164,15 @@ namespace LibEtherNetIPV2.Tests
             var client = new EipCommunication.CipExplicitClient(class3);
 
             class3.Connect();
+            // a second connection on the same session gets its own serial number, so both stay open
+            var other = new EipCommunication.CipClass3Connection(ucmm);
+            other.Connect();
             Assert.NotEqual(0u, class3.connectionId_ot);
             Assert.Equal("\x07" + "Class 3", client.GetAttributeSingle(1, 1, 7));
             Assert.Equal(Serialize.pack_uint(Device.VendorId), client.GetAttributeSingle(1, 1, 1));
             Assert.Equal(2, class3.seqCnt);
+            Assert.Equal("\x07" + "Class 3", new EipCommunication.CipExplicitClient(other).GetAttributeSingle(1, 1, 7));
+            other.Close();
             class3.Close();
 
             Assert.ThrowsAny<Exception>(() => client.GetAttributeSingle(1, 1, 7));

@@ -89,6 +89,7 @@ namespace LibEtherNetIPV2.Tests
             Assert.Null(parsed.GetDataByItemIndex(2));
             Assert.Null(parsed.GetDataByItemType(0xB1));
             Assert.False(parsed.Parse("\x01"));
+            Assert.False(parsed.Parse(cpf.serialize().Substring(0, 12)));
         }
 
         [Fact]

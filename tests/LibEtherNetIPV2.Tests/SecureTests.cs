@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Stubs;
 using Xunit;
 
@@ -23,6 +25,21 @@ namespace LibEtherNetIPV2.Tests
             client.SetAttributeSingle(4, 100, 3, "\x09\x08");
             Assert.Equal("\x09\x08", client.GetAttributeSingle(4, 100, 3));
             conn.Close();
+        }
+
+        [Fact]
+        public async Task TlsReceiveTimesOutWhenNoReplyComes()
+        {
+            Devices.At("127.0.0.7", "TLS");
+            var conn = new EipCommunication.SecureUcmmConnection(500, "127.0.0.1", "127.0.0.7", pfx, "scanner", false);
+            conn.Connect();
+
+            Task<SocketException> receive = Task.Run(() => Assert.Throws<SocketException>(() => conn.receiveData(out _)));
+            Assert.Same(receive, await Task.WhenAny(receive, Task.Delay(5000)));
+            Assert.Equal(SocketError.TimedOut, (await receive).SocketErrorCode);
+            // Close after a timeout must not wait on the stalled read either
+            Task close = Task.Run(() => conn.Close());
+            Assert.Same(close, await Task.WhenAny(close, Task.Delay(5000)));
         }
 
         [Fact]
