@@ -44,7 +44,7 @@ namespace LibEtherNetIPV2
 
         public class CipClass3Connection : Connection, IDisposable
         {
-            Connection uccmConnection;
+            Connection ucmmConnection;
 
             byte[] connectionPath = new byte[] { 0x20, 0x02, 0x24, 0x01 };
 
@@ -76,7 +76,7 @@ namespace LibEtherNetIPV2
 
             public CipClass3Connection(Connection ucmmConnection)
             {
-                uccmConnection = ucmmConnection;
+                this.ucmmConnection = ucmmConnection;
                 trigger = Messages.Trigger.ApplicationTriggered;
                 ttype_ot = Messages.TransportType.PointToPoint;
                 ttype_to = Messages.TransportType.PointToPoint;
@@ -99,7 +99,7 @@ namespace LibEtherNetIPV2
 
             public CipClass3Connection(Connection ucmmConnection, Messages.Trigger trigger, Messages.TransportType ttype_ot, Messages.TransportType ttype_to, Messages.Priority prio_ot, Messages.Priority prio_to, UInt32 rpi_ot, UInt32 rpi_to, UInt32 size_ot, UInt32 size_to, bool isFixedSize_ot, bool isFixedSize_to, bool isExclusiveOwner_ot, bool isExclusiveOwner_to, byte timeoutMultiplier, UInt16 connectionSerialNumber)
             {
-                this.uccmConnection = ucmmConnection;
+                this.ucmmConnection = ucmmConnection;
                 this.trigger = trigger;
                 this.ttype_ot = ttype_ot;
                 this.ttype_to = ttype_to;
@@ -126,7 +126,7 @@ namespace LibEtherNetIPV2
 
             public string GetRemoteIp()
             {
-                return uccmConnection.GetRemoteIp();
+                return ucmmConnection.GetRemoteIp();
             }
 
             public ConnectionType GetConnectionType()
@@ -164,13 +164,13 @@ namespace LibEtherNetIPV2
 
                 cipRequest = msg.PackUnconnectedCpfMessage(cipRequest);
 
-                uccmConnection.sendData(cipRequest);
+                ucmmConnection.sendData(cipRequest);
             }
             public void ReceiveConnectResponse()
             {
                 Messages msg = new Messages();
                 UInt16 encapStatus;
-                string receivedData = uccmConnection.receiveData(out encapStatus);
+                string receivedData = ucmmConnection.receiveData(out encapStatus);
 
                 if (encapStatus != 0)
                 {
@@ -211,11 +211,11 @@ namespace LibEtherNetIPV2
             }
             public void sendUnitData(string data)
             {
-                uccmConnection.sendUnitData(data);
+                ucmmConnection.sendUnitData(data);
             }
             public string receiveData(out UInt16 encapStatus)
             {
-                return uccmConnection.receiveData(out encapStatus);
+                return ucmmConnection.receiveData(out encapStatus);
             }
 
 
@@ -228,10 +228,10 @@ namespace LibEtherNetIPV2
 
                 cipRequest = msg.PackUnconnectedCpfMessage(cipRequest);
 
-                uccmConnection.sendData(cipRequest);
+                ucmmConnection.sendData(cipRequest);
 
                 UInt16 encapStatus;
-                string receivedData = uccmConnection.receiveData(out encapStatus);
+                string receivedData = ucmmConnection.receiveData(out encapStatus);
                 if (encapStatus != 0)
                 {
                     throw (new Exception("Failed to close CIP class 3 connection, ENCAP status code = " + encapStatus.ToString()));
@@ -812,12 +812,12 @@ namespace LibEtherNetIPV2
 
             public void ReceiveConnectResponse()
             {
-                int eplapedTime = 0;
+                int elapsedTime = 0;
                 int numRetries = sendReceiveTimeout / 100;
-                while (!fConnected && eplapedTime < numRetries)
+                while (!fConnected && elapsedTime < numRetries)
                 {
                     Thread.Sleep(100);
-                    eplapedTime++;
+                    elapsedTime++;
                 }
 
                 if (!fConnected)
