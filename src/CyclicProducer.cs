@@ -144,7 +144,7 @@ namespace LibEtherNetIPV2
             sb.Append(myData);
 
             // Connected data item(2 + length bytes)
-            sendDataCPF.AddItem(0xB1, (ushort)sb.Length, sb.ToString());
+            sendDataCPF.AddItem(CpfItem.Transport_Type_Class_1, (ushort)sb.Length, sb.ToString());
 
             // Create request to send
             msg = sendDataCPF.serialize();

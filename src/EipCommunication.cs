@@ -705,7 +705,7 @@ namespace LibEtherNetIPV2
 
                     foreach (SignatureAndHashAlgorithm sigAndHashAlg in certificateRequest.SupportedSignatureAlgorithms)
                     {
-                        if (sigAndHashAlg.Signature == 3) //RSA
+                        if (sigAndHashAlg.Signature == SignatureAlgorithm.ecdsa)
                         {
 
                             TlsSignerCredentials signerCredentials = new DefaultTlsSignerCredentials(context, new Certificate(cs), clientPrivateKey.Key, sigAndHashAlg);

@@ -41,7 +41,7 @@ namespace LibEtherNetIPV2
         public string ListIdentityRequest()
         {
             EncapsulationHeader eH = new EncapsulationHeader();
-            eH.Command = 0x63;
+            eH.Command = EncapsulationHeader.LIST_IDENTITY;
             eH.Length = 0;
             eH.Status = 0;
             eH.Options = 0;
@@ -54,7 +54,7 @@ namespace LibEtherNetIPV2
         public string ListServicesRequest()
         {
             EncapsulationHeader eH = new EncapsulationHeader();
-            eH.Command = 0x04;
+            eH.Command = EncapsulationHeader.LIST_SERVICES;
             eH.Length = 0;
             eH.Status = 0;
             eH.Options = 0;
@@ -66,7 +66,7 @@ namespace LibEtherNetIPV2
         public string ListInterfacesRequest()
         {
             EncapsulationHeader eH = new EncapsulationHeader();
-            eH.Command = 0x64;
+            eH.Command = EncapsulationHeader.LIST_INTERFACES;
             eH.Length = 0;
             eH.Status = 0;
             eH.Options = 0;
@@ -476,7 +476,7 @@ namespace LibEtherNetIPV2
 
             EncapsulationHeader EH = new EncapsulationHeader();
             EH.ClearAllParameters();
-            EH.Command = 0x04;
+            EH.Command = EncapsulationHeader.LIST_SERVICES;
             EH.Session = 0;
             EH.Status = 0;
             EH.SenderContext = 1234;
@@ -499,7 +499,7 @@ namespace LibEtherNetIPV2
 
             EncapsulationHeader EH = new EncapsulationHeader();
             EH.ClearAllParameters();
-            EH.Command = 0x64;
+            EH.Command = EncapsulationHeader.LIST_INTERFACES;
             EH.Session = 0;
             EH.Status = 0;
             EH.SenderContext = 1234;
@@ -546,7 +546,7 @@ namespace LibEtherNetIPV2
 
             EncapsulationHeader EH = new EncapsulationHeader();
             EH.ClearAllParameters();
-            EH.Command = 0x63;
+            EH.Command = EncapsulationHeader.LIST_IDENTITY;
             EH.Session = 0;
             EH.Status = 0;
             EH.SenderContext = 1234;
@@ -697,7 +697,7 @@ namespace LibEtherNetIPV2
             string data = Serialize.pack_uint(sequenceCount) + sCipMessage;
             // The item length counts the 2-byte sequence count that is prefixed to the CIP message
             // as well as the message itself.
-            cpf.AddItem(0xB1, (ushort)(sCipMessage.Length + 2), data);
+            cpf.AddItem(CpfItem.Transport_Type_Class_1, (ushort)(sCipMessage.Length + 2), data);
 
             // Same 4 + 2 byte prefix as the unconnected form, and UnpackConnectedCpfMessage strips
             // it the same way.
@@ -714,7 +714,7 @@ namespace LibEtherNetIPV2
             CommonPacketFormat cpf = new CommonPacketFormat();
             cpf.Parse(sCpfMessage);
 
-            string data = cpf.GetDataByItemType(0xB1);
+            string data = cpf.GetDataByItemType(CpfItem.Transport_Type_Class_1);
             // The sequence count is read only to move past it and is not returned.
             ushort sequenceCount = Serialize.unpack_uint(ref data);
             return data;
@@ -724,7 +724,7 @@ namespace LibEtherNetIPV2
         {
             CipRequest cipRequest = new CipRequest();
             cipRequest.ClearAllParameters();
-            cipRequest.setService(0x10);
+            cipRequest.setService((byte)CipRequest.Services.SetAttributeSingle);
             cipRequest.addClassId(classId);
             cipRequest.addInstanceId(instanceId);
             cipRequest.addAttributeId(attributeId);
@@ -739,7 +739,7 @@ namespace LibEtherNetIPV2
         {
             CipRequest cipRequest = new CipRequest();
             cipRequest.ClearAllParameters();
-            cipRequest.setService(0x0e);
+            cipRequest.setService((byte)CipRequest.Services.GetAttributeSigle);
             cipRequest.addClassId(classId);
             cipRequest.addInstanceId(instanceId);
             cipRequest.addAttributeId(attributeId);
@@ -750,7 +750,7 @@ namespace LibEtherNetIPV2
         {
             CipRequest cipRequest = new CipRequest();
             cipRequest.ClearAllParameters();
-            cipRequest.setService(0x01);
+            cipRequest.setService((byte)CipRequest.Services.GetAttributeAll);
             cipRequest.addClassId(classId);
             cipRequest.addInstanceId(instanceId);
             return cipRequest.serialize();
