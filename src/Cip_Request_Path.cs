@@ -79,7 +79,7 @@ namespace LibEtherNetIPV2
 
 				uint logical_value;
 
-				switch((byte)logical_type_id)
+				switch(logical_type_id)
 				{
 					// Class Id
 					case 0x00:

@@ -1344,8 +1344,7 @@ namespace LibEtherNetIPV2
                     string erc = string.Empty;
                     foreach (UInt16 tuErc in ausErc)
                     {
-                        Int16 tErc = (Int16)tuErc;
-                        erc += "0x" + tErc.ToString("X") + ", ";
+                        erc += "0x" + tuErc.ToString("X") + ", ";
                     }
                     throw (new Exception(string.Format("CipService failed GeneralStatus 0x{0} ExtendedStatus {1}", GeneralStatus.ToString("X"), erc)));
                 }

@@ -151,7 +151,7 @@ namespace LibEtherNetIPV2
             System.Diagnostics.Debug.Assert(size <= 511);
             // Only the low 9 bits of size fit, and Debug.Assert is compiled out of release builds,
             // so a larger size is silently truncated there (600 & 511 = 88).
-            cp_b = (ushort)(cp_b | (ushort)(size & 511));
+            cp_b = (ushort)(cp_b | (size & 511));
             return cp_b;
         }
         public string ForwardOpenRequestCipData(Trigger trigger, TransportType ttype_ot, TransportType ttype_to, Priority prio_ot, Priority prio_to, uint rate_ot, uint rate_to,

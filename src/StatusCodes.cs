@@ -162,33 +162,33 @@ namespace LibEtherNetIPV2
                 // The branches are tested in order and the first match wins. The exact values and
                 // the ranges do not overlap, so a new code must be placed so it is not already
                 // inside one of the ranges.
-                if(additional_status[(int)0] >= 0x0000 && additional_status[(int)0] <= 0x00ff){
+                if(additional_status[0] >= 0x0000 && additional_status[0] <= 0x00ff){
                     erc_description = "Obsolete";
-                }else if(additional_status[(int)0] == 0x0100){
+                }else if(additional_status[0] == 0x0100){
                     erc_description = "CONNECTION IN USE OR DUPLICATE FORWARD OPEN";
-                }else if(additional_status[(int)0] == 0x0101 || additional_status[(int)0] == 0x0102){
+                }else if(additional_status[0] == 0x0101 || additional_status[0] == 0x0102){
                     erc_description = "Reserved by CIP";
-                }else if(additional_status[(int)0] == 0x0103){
+                }else if(additional_status[0] == 0x0103){
                     erc_description = "TRANSPORT CLASS AND TRIGGER COMBINATION NOT SUPPORTED";
-                }else if(additional_status[(int)0] == 0x0104){
+                }else if(additional_status[0] == 0x0104){
                     erc_description = "Reserved by CIP";
-                }else if(additional_status[(int)0] == 0x0105){
+                }else if(additional_status[0] == 0x0105){
                     erc_description = "Ownership Conflict or OUNID Mismatch. The configuration is already owned by another originator.";
-                }else if(additional_status[(int)0] == 0x0106){
+                }else if(additional_status[0] == 0x0106){
                     erc_description = "OWNERSHIP CONFLICT";
-                }else if(additional_status[(int)0] == 0x0107){
+                }else if(additional_status[0] == 0x0107){
                     erc_description = "TARGET CONNECTION NOT FOUND";
-                }else if(additional_status[(int)0] == 0x0108){
+                }else if(additional_status[0] == 0x0108){
                     erc_description = "INVALID NETWORK CONNECTION PARAMETER";
-                }else if(additional_status[(int)0] == 0x0109){
+                }else if(additional_status[0] == 0x0109){
                     erc_description = "INVALID CONNECTION SIZE";
-                }else if(additional_status[(int)0] >= 0x010a && additional_status[(int)0] <= 0x010f){
+                }else if(additional_status[0] >= 0x010a && additional_status[0] <= 0x010f){
                     erc_description = "Reserved by CIP";
-                }else if(additional_status[(int)0] == 0x0110){
+                }else if(additional_status[0] == 0x0110){
                     erc_description = "TARGET FOR CONNECTION NOT CONFIGURED";
-                }else if(additional_status[(int)0] == 0x0111){
+                }else if(additional_status[0] == 0x0111){
                     erc_description = "RPI NOT SUPPORTED";
-                }else if(additional_status[(int)0] == 0x0112){
+                }else if(additional_status[0] == 0x0112){
                     erc_description = "RPI VALUE(S) NOT ACCEPTABLE";
                     // All six words are needed before any RPI detail is added. A shorter array
                     // returns only the base text and is never indexed past its end.
@@ -197,16 +197,16 @@ namespace LibEtherNetIPV2
                         // T->O code. Each code picks which label goes before its RPI value: 0 or
                         // any value above 4 adds nothing, 1 suggested, 2 minimum, 3 maximum, 4
                         // required.
-                        byte op_to_target_rpi_erc = (byte)(((int)additional_status[(int)1]) & 0x00ff);
-                        byte target_to_op_rpi_erc = (byte)((((int)additional_status[(int)1]) & 0xff00) >> 8);
+                        byte op_to_target_rpi_erc = (byte)(additional_status[1] & 0x00ff);
+                        byte target_to_op_rpi_erc = (byte)((additional_status[1] & 0xff00) >> 8);
                         // Each RPI is a 32-bit value split across two words with the low word
                         // first: words 2 and 3 give O->T, and words 4 and 5 give T->O. For
                         // example, the words {0x0112, 0x0201, 0x86A0, 0x0001, 0x4E20, 0x0000} give
                         // O->T code 1 with RPI 0x000186A0 = 100000, and T->O code 2 with RPI
                         // 0x00004E20 = 20000. That yields "..., suggested O->T RPI: 100000,
                         // minimum acceptable T->O RPI: 20000".
-                        uint op_to_target_rpi = ((uint)(additional_status[(int)3]) << 16) | additional_status[(int)2];
-                        uint target_to_op_rpi = ((uint)(additional_status[(int)5]) << 16) | additional_status[(int)4];
+                        uint op_to_target_rpi = ((uint)(additional_status[3]) << 16) | additional_status[2];
+                        uint target_to_op_rpi = ((uint)(additional_status[5]) << 16) | additional_status[4];
                         // The O->T part is always appended before the T->O part, so the order of
                         // the two switches fixes the order of the text.
                         switch(op_to_target_rpi_erc){
@@ -243,45 +243,45 @@ namespace LibEtherNetIPV2
                                 break;
                         }
                     }
-                }else if(additional_status[(int)0] == 0x0113){
+                }else if(additional_status[0] == 0x0113){
                     erc_description = "OUT OF CONNECTIONS";
-                }else if(additional_status[(int)0] == 0x0114){
+                }else if(additional_status[0] == 0x0114){
                     erc_description = "VENDOR ID OR PRODUCT CODE MISMATCH";
-                }else if(additional_status[(int)0] == 0x0115){
+                }else if(additional_status[0] == 0x0115){
                     erc_description = "DEVICE TYPE MISMATCH";
-                }else if(additional_status[(int)0] == 0x0116){
+                }else if(additional_status[0] == 0x0116){
                     erc_description = "REVISION MISMATCH";
-                }else if(additional_status[(int)0] == 0x0117){
+                }else if(additional_status[0] == 0x0117){
                     erc_description = "INVALID PRODUCED OR CONSUMED APPLICATION PATH";
-                }else if(additional_status[(int)0] == 0x0118){
+                }else if(additional_status[0] == 0x0118){
                     erc_description = "INVALID OR INCONSISTENT CONFIGURATION APPLICATION PATH";
-                }else if(additional_status[(int)0] == 0x0119){
+                }else if(additional_status[0] == 0x0119){
                     erc_description = "NON-LISTEN ONLY CONNECTION NOT OPENED";
-                }else if(additional_status[(int)0] == 0x011a){
+                }else if(additional_status[0] == 0x011a){
                     erc_description = "TARGET OBJECT OUT OF CONNECTIONS";
-                }else if(additional_status[(int)0] == 0x011b){
+                }else if(additional_status[0] == 0x011b){
                     erc_description = "THE PRODUCTION INHIBIT TIME IS GREATER THAN THE RPI";
-                }else if(additional_status[(int)0] == 0x011c){
+                }else if(additional_status[0] == 0x011c){
                     erc_description = "TRANSPORT CLASS NOT SUPPORTED";
-                }else if(additional_status[(int)0] == 0x011d){
+                }else if(additional_status[0] == 0x011d){
                     erc_description = "T->O PRODUCTION TRIGGER NOT SUPPORTED";
-                }else if(additional_status[(int)0] == 0x011e){
+                }else if(additional_status[0] == 0x011e){
                     erc_description = "DIRECTION NOT SUPPORTED";
-                }else if(additional_status[(int)0] == 0x011f){
+                }else if(additional_status[0] == 0x011f){
                     erc_description = "INVALID ORIGINATOR TO TARGET NETWORK CONNECTION FIXVAR";
-                }else if (additional_status[(int)0] == 0x0120){
+                }else if (additional_status[0] == 0x0120){
                     erc_description = "INVALID TARGET TO ORIGINATOR NETWORK CONNECTION FIXVAR";
-                }else if(additional_status[(int)0] == 0x0121){
+                }else if(additional_status[0] == 0x0121){
                     erc_description = "INVALID ORIGINATOR TO TARGET NETWORK CONNECTION PRIORITY";
-                }else if(additional_status[(int)0] == 0x0122){
+                }else if(additional_status[0] == 0x0122){
                     erc_description = "INVALID TARGET TO ORIGINATOR NETWORK CONNECTION PRIORITY";
-                }else if(additional_status[(int)0] == 0x0123){
+                }else if(additional_status[0] == 0x0123){
                     erc_description = "INVALID ORIGINATOR TO TARGET NETWORK CONNECTION TYPE";
-                }else if(additional_status[(int)0] == 0x0124){
+                }else if(additional_status[0] == 0x0124){
                     erc_description = "INVALID TARGET TO ORIGINATOR NETWORK CONNECTION TYPE";
-                }else if(additional_status[(int)0] == 0x0125){
+                }else if(additional_status[0] == 0x0125){
                     erc_description = "INVALID ORIGINATOR TO TARGET NETWORK CONNECTION REDUNDANT_OWNER";
-                }else if (additional_status[(int)0] == 0x0126){
+                }else if (additional_status[0] == 0x0126){
                     erc_description = "INVALID CONFIGURATION SIZE";
                     // When word 1 is present it is appended as a decimal number, so {0x0126, 500}
                     // gives "INVALID CONFIGURATION SIZE, MaxSize = 500". A single-word array gives
@@ -289,127 +289,127 @@ namespace LibEtherNetIPV2
                     if (additional_status.Length >= 2){
                         erc_description = erc_description + ", MaxSize = " + additional_status[1];
                     }
-                }else if(additional_status[(int)0] == 0x0127){
+                }else if(additional_status[0] == 0x0127){
                     erc_description = "INVALID ORIGINATOR TO TARGET NETWORK CONNECTION SIZE";
                     // The size is taken from word 1 in the same way as for 0x0126.
                     if (additional_status.Length >= 2){
                         erc_description = erc_description + ", MaxSize = " + additional_status[1];
                     }
-                }else if(additional_status[(int)0] == 0x0128){
+                }else if(additional_status[0] == 0x0128){
                     erc_description = "INVALID TARGET TO ORIGINATOR NETWORK CONNECTION SIZE";
                     // The size is taken from word 1 in the same way as for 0x0126.
                     if (additional_status.Length >= 2){
                         erc_description = erc_description + ", MaxSize = " + additional_status[1];
                     }
-                }else if(additional_status[(int)0] == 0x0129){
+                }else if(additional_status[0] == 0x0129){
                     erc_description = "INVALID CONFIGURATION APPLICATION PATH";
-                }else if(additional_status[(int)0] == 0x012a){
+                }else if(additional_status[0] == 0x012a){
                     erc_description = "INVALID CONSUMING APPLICATION PATH";
-                }else if(additional_status[(int)0] == 0x012b){
+                }else if(additional_status[0] == 0x012b){
                     erc_description = "INVALID PRODUCING APPLICATION PATH";
-                }else if(additional_status[(int)0] == 0x012c){
+                }else if(additional_status[0] == 0x012c){
                     erc_description = "CONFIGURATION SYMBOL DOES NOT EXIST";
-                }else if(additional_status[(int)0] == 0x012d){
+                }else if(additional_status[0] == 0x012d){
                     erc_description = "CONSUMING SYMBOL DOES NOT EXIST";
-                }else if(additional_status[(int)0] == 0x012e){
+                }else if(additional_status[0] == 0x012e){
                     erc_description = "PRODUCING SYMBOL DOES NOT EXIST";
-                }else if (additional_status[(int)0] == 0x012f){
+                }else if (additional_status[0] == 0x012f){
                     erc_description = "INCONSISTENT APPLICATION PATH COMBINATION";
-                }else if(additional_status[(int)0] == 0x0130){
+                }else if(additional_status[0] == 0x0130){
                     erc_description = "INCONSISTENT CONSUME DATA FORMAT";
-                }else if(additional_status[(int)0] == 0x0131){
+                }else if(additional_status[0] == 0x0131){
                     erc_description = "INCONSISTENT PRODUCE DATA FORMAT";
-                }else if(additional_status[(int)0] == 0x0132){
+                }else if(additional_status[0] == 0x0132){
                     erc_description = "NULL FORWARD OPEN FUNCTION NOT SUPPORTED";
-                }else if(additional_status[(int)0] == 0x0133){
+                }else if(additional_status[0] == 0x0133){
                     erc_description = "CONNECTION TIMEOUT MULTIPLIER NOT ACCEPTABLE";
-                }else if(additional_status[(int)0] == 0x0134){
+                }else if(additional_status[0] == 0x0134){
                     erc_description = "MISMATCHED T->O NETWORK CONNECTION SIZE";
-                }else if(additional_status[(int)0] == 0x0135){
+                }else if(additional_status[0] == 0x0135){
                     erc_description = "MISMATCHED T->O NETWORK CONNECTION FIXVAR";
-                }else if(additional_status[(int)0] == 0x0136){
+                }else if(additional_status[0] == 0x0136){
                     erc_description = "MISMATCHED T->O NETWORK CONNECTION PRIORITY";
-                }else if(additional_status[(int)0] == 0x0137){
+                }else if(additional_status[0] == 0x0137){
                     erc_description = "MISMATCHED TRANSPORT CLASS";
-                }else if(additional_status[(int)0] == 0x0138){
+                }else if(additional_status[0] == 0x0138){
                     erc_description = "MISMATCHED T->O PRODUCTION TRIGGER";
-                }else if(additional_status[(int)0] == 0x0139){
+                }else if(additional_status[0] == 0x0139){
                     erc_description = "MISMATCHED T->O PRODUCTION INHIBIT TIME SEGMENT";
-                } else if (additional_status[(int)0] >= 0x013a && additional_status[(int)0] <= 0x0202){
+                } else if (additional_status[0] >= 0x013a && additional_status[0] <= 0x0202){
                     erc_description = "Reserved by CIP";
-                } else if(additional_status[(int)0] == 0x0203){
+                } else if(additional_status[0] == 0x0203){
                     erc_description = "CONNECTION TIMED OUT";
-                }else if(additional_status[(int)0] == 0x0204){
+                }else if(additional_status[0] == 0x0204){
                     erc_description = "UNCONNECTED REQUEST TIMED OUT";
-                }else if(additional_status[(int)0] == 0x0205){
+                }else if(additional_status[0] == 0x0205){
                     erc_description = "PARAMETER ERROR IN UNCONNECTED REQUEST SERVICE";
-                }else if(additional_status[(int)0] == 0x0206){
+                }else if(additional_status[0] == 0x0206){
                     erc_description = "MESSAGE TOO LARGE FOR UNCONNECTED_SEND SERVICE";
-                }else if(additional_status[(int)0] == 0x0207){
+                }else if(additional_status[0] == 0x0207){
                     erc_description = "UNCONNECTED ACKNOWLEDGE WITHOUT REPLY";
-                } else if (additional_status[(int)0] >= 0x0208 && additional_status[(int)0] <= 0x0300){
+                } else if (additional_status[0] >= 0x0208 && additional_status[0] <= 0x0300){
                     erc_description = "Reserved by CIP";
-                } else if (additional_status[(int)0] == 0x0301){
+                } else if (additional_status[0] == 0x0301){
                     erc_description = "NO BUFFER MEMORY AVAILABLE";
-                }else if(additional_status[(int)0] == 0x0302){
+                }else if(additional_status[0] == 0x0302){
                     erc_description = "NETWORK BANDWIDTH NOT AVAILABLE FOR DATA";
-                }else if(additional_status[(int)0] == 0x0303){
+                }else if(additional_status[0] == 0x0303){
                     erc_description = "NO CONSUMED CONNECTION ID FILTER AVAILABLE";
-                }else if(additional_status[(int)0] == 0x0304){
+                }else if(additional_status[0] == 0x0304){
                     erc_description = "NOT CONFIGURED TO SEND SCHEDULED PRIORITY DATA";
-                }else if(additional_status[(int)0] == 0x0305){
+                }else if(additional_status[0] == 0x0305){
                     erc_description = "SCHEDULE SIGNATURE MISMATCH";
-                }else if(additional_status[(int)0] == 0x0306){
+                }else if(additional_status[0] == 0x0306){
                     erc_description = "SCHEDULE SIGNATURE VALIDATION NOT POSSIBLE";
-                }else if (additional_status[(int)0] >= 0x0307 && additional_status[(int)0] <= 0x0310){
+                }else if (additional_status[0] >= 0x0307 && additional_status[0] <= 0x0310){
                     erc_description = "Reserved by CIP";
-                }else if(additional_status[(int)0] == 0x0311){
+                }else if(additional_status[0] == 0x0311){
                     erc_description = "PORT NOT AVAILABLE";
-                }else if(additional_status[(int)0] == 0x0312){
+                }else if(additional_status[0] == 0x0312){
                     erc_description = "LINK ADDRESS NOT VALID";
-                }else if (additional_status[(int)0] >= 0x0313 && additional_status[(int)0] <= 0x0314){
+                }else if (additional_status[0] >= 0x0313 && additional_status[0] <= 0x0314){
                     erc_description = "Reserved by CIP";
-                }else if(additional_status[(int)0] == 0x0315){
+                }else if(additional_status[0] == 0x0315){
                     erc_description = "INVALID SEGMENT IN CONNECTION PATH";
-                }else if(additional_status[(int)0] == 0x0316){
+                }else if(additional_status[0] == 0x0316){
                     erc_description = "FORWARD CLOSE SERVICE CONNECTION PATH MISMATCH";
-                }else if(additional_status[(int)0] == 0x0317){
+                }else if(additional_status[0] == 0x0317){
                     erc_description = "SCHEDULING NOT SPECIFIED";
-                } else if (additional_status[(int)0] == 0x0318){
+                } else if (additional_status[0] == 0x0318){
                     erc_description = "LINK ADDRESS TO SELF INVALID";
-                }else if(additional_status[(int)0] == 0x0319){
+                }else if(additional_status[0] == 0x0319){
                     erc_description = "SECONDARY RESOURCES UNAVAILABLE";
-                }else if(additional_status[(int)0] == 0x031a){
+                }else if(additional_status[0] == 0x031a){
                     erc_description = "RACK CONNECTION ALREADY ESTABLISHED";
-                }else if(additional_status[(int)0] == 0x031b){
+                }else if(additional_status[0] == 0x031b){
                     erc_description = "MODULE CONNECTION ALREADY ESTABLISHED";
-                }else if(additional_status[(int)0] == 0x031c){
+                }else if(additional_status[0] == 0x031c){
                     erc_description = "MISCELLANEOUS";
-                }else if(additional_status[(int)0] == 0x031d){
+                }else if(additional_status[0] == 0x031d){
                     erc_description = "REDUNDANT CONNECTION MISMATCH";
-                }else if(additional_status[(int)0] == 0x031e){
+                }else if(additional_status[0] == 0x031e){
                     erc_description = "NO MORE USER CONFIGURABLE LINK CONSUMER RESOURCES AVAILABLE IN THE PRODUCING MODULE";
-                }else if(additional_status[(int)0] == 0x031f){
+                }else if(additional_status[0] == 0x031f){
                     erc_description = "NO USER CONFIGURABLE LINK CONSUMER RESOURCES CONFIGURED IN THE PRODUCING MODULE";
-                } else if (additional_status[(int)0] >= 0x0320 && additional_status[(int)0] <= 0x07ff){
+                } else if (additional_status[0] >= 0x0320 && additional_status[0] <= 0x07ff){
                     erc_description = "Vendor specific";
-                } else if (additional_status[(int)0] == 0x0800) {
+                } else if (additional_status[0] == 0x0800) {
                     erc_description = "NETWORK LINK OFFLINE";
-                } else if (additional_status[(int)0] >= 0x0801 && additional_status[(int)0] <= 0x080f) {
+                } else if (additional_status[0] >= 0x0801 && additional_status[0] <= 0x080f) {
                     erc_description = "TODO";
-                } else if (additional_status[(int)0] == 0x0810) {
+                } else if (additional_status[0] == 0x0810) {
                     erc_description = "NO TARGET APPLICATION DATA AVAILABLE";
-                } else if (additional_status[(int)0] == 0x0811) {
+                } else if (additional_status[0] == 0x0811) {
                     erc_description = "NO ORIGINATOR APPLICATION DATA AVAILABLE";
-                } else if (additional_status[(int)0] == 0x0812) {
+                } else if (additional_status[0] == 0x0812) {
                     erc_description = "NODE ADDRESS HAS CHANGED SINCE THE NETWORK WAS SCHEDULED";
-                } else if (additional_status[(int)0] == 0x0813) {
+                } else if (additional_status[0] == 0x0813) {
                     erc_description = "NOT CONFIGURED FOR OFF-SUBNET MULTICAST";
-                } else if (additional_status[(int)0] == 0x0814) {
+                } else if (additional_status[0] == 0x0814) {
                     erc_description = "INVALID PRODUCE/CONSUME DATA FORMAT";
-                } else if (additional_status[(int)0] >= 0x0815 && additional_status[(int)0] <= 0xfcff) {
+                } else if (additional_status[0] >= 0x0815 && additional_status[0] <= 0xfcff) {
                     erc_description = "Reserved by CIP";
-                } else if (additional_status[(int)0] >= 0xfd00 && additional_status[(int)0] <= 0xffff) {
+                } else if (additional_status[0] >= 0xfd00 && additional_status[0] <= 0xffff) {
                     erc_description = "Do not use";
                 }else{
                     erc_description = "Unknown ERC";
