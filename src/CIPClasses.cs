@@ -61,7 +61,7 @@ namespace LibEtherNetIPV2
             reply_service_code = Serialize.unpack_usint(ref stream);
 
             // This byte is read only to advance the stream and is otherwise ignored.
-            byte UnusedByte = Serialize.unpack_usint(ref stream);
+            Serialize.unpack_usint(ref stream);
 
             general_status = Serialize.unpack_usint(ref stream);
             size_of_additional_status = Serialize.unpack_usint(ref stream);

@@ -36,9 +36,7 @@ namespace LibEtherNetIPV2
         public string getData()
         {
             // getData returns a copy of the latest packet and leaves data as it is.
-            string dataTmp = string.Copy(data);
-
-            return dataTmp;
+            return string.Copy(data);
         }
 
         /// <summary>
@@ -60,7 +58,7 @@ namespace LibEtherNetIPV2
                 {
 					// This strips the leading two-byte sequence count from the item, so the caller
 					// gets only the I/O payload.
-					UInt16 CpfSequencyCount = Serialize.unpack_uint(ref dataItem);
+					Serialize.unpack_uint(ref dataItem);
 				}
             }
 

@@ -101,7 +101,6 @@ namespace LibEtherNetIPV2
         
         public string buildMsgFunc()
         {
-            string msg;
             CommonPacketFormat sendDataCPF = new CommonPacketFormat();
             sendDataCPF.ClearAllParameters();
 
@@ -140,15 +139,13 @@ namespace LibEtherNetIPV2
                 sb.Append(Serialize.pack_udint(runIdle)); // Pack "Run" "Idle" in RunIdle32 header
             }
 
-            string myData = this.data;
-            sb.Append(myData);
+            sb.Append(this.data);
 
             // Connected data item(2 + length bytes)
             sendDataCPF.AddItem(CpfItem.Transport_Type_Class_1, (ushort)sb.Length, sb.ToString());
 
             // Create request to send
-            msg = sendDataCPF.serialize();
-            return msg;
+            return sendDataCPF.serialize();
         }
 
         public void sendIO(string data, string sTargetIp, int port)

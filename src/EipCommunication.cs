@@ -1388,20 +1388,17 @@ namespace LibEtherNetIPV2
 
             public string SetAttributeSingle(UInt32 classId, UInt32 instanceId, UInt32 attributeId, string sValue)
             {
-                string response = CipService((byte)CipRequest.Services.SetAttributeSingle, classId, instanceId, attributeId, sValue);
-                return response;
+                return CipService((byte)CipRequest.Services.SetAttributeSingle, classId, instanceId, attributeId, sValue);
             }
 
             public string GetAttributeSingle(UInt32 classId, UInt32 instanceId, UInt32 attributeId)
             {
-                string response = CipService((byte)CipRequest.Services.GetAttributeSigle, classId, instanceId, attributeId, string.Empty);
-                return response;
+                return CipService((byte)CipRequest.Services.GetAttributeSigle, classId, instanceId, attributeId, string.Empty);
             }
 
             public string GetAttributesAll(UInt32 classId, UInt32 instanceId)
             {
-                string response = CipService((byte)CipRequest.Services.GetAttributeAll, classId, instanceId, string.Empty);
-                return response;
+                return CipService((byte)CipRequest.Services.GetAttributeAll, classId, instanceId, string.Empty);
             }
 
         }

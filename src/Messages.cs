@@ -47,8 +47,7 @@ namespace LibEtherNetIPV2
             eH.Options = 0;
             // Unlike the other list requests, this sender context is fixed rather than random.
             eH.SenderContext = 0x3e8;
-            string str = eH.serialize();
-            return str;
+            return eH.serialize();
         }
 
         public string ListServicesRequest()
@@ -59,8 +58,7 @@ namespace LibEtherNetIPV2
             eH.Status = 0;
             eH.Options = 0;
             eH.SenderContext = (ulong)rand.Next();
-            string str = eH.serialize();
-            return str;
+            return eH.serialize();
         }
 
         public string ListInterfacesRequest()
@@ -71,8 +69,7 @@ namespace LibEtherNetIPV2
             eH.Status = 0;
             eH.Options = 0;
             eH.SenderContext = (ulong)rand.Next();
-            string str = eH.serialize();
-            return str;
+            return eH.serialize();
         }
 
         /// <summary>
@@ -433,8 +430,7 @@ namespace LibEtherNetIPV2
             // stay in the string as '\0' characters.
             for (int i = 0; i < 16; i++)
             {
-                char bla = (char)Serialize.unpack_usint(ref msg);
-                NameOfService += bla.ToString();
+                NameOfService += (char)Serialize.unpack_usint(ref msg);
             }
         }
 
@@ -484,8 +480,7 @@ namespace LibEtherNetIPV2
             // The header length counts only the CPF payload, not the header itself.
             EH.Length = (ushort)(cipService.Length);
 
-            string headerandCPF = EH.serialize();
-            return (headerandCPF + cipService);
+            return EH.serialize() + cipService;
         }
 
         /// <summary>
@@ -506,8 +501,7 @@ namespace LibEtherNetIPV2
             EH.Options = 0;
             EH.Length = (ushort)(cmdPayload.Length);
 
-            string headerandCPF = EH.serialize();
-            return (headerandCPF + cmdPayload);
+            return EH.serialize() + cmdPayload;
         }
 
         public string ListIdentityResponse(ushort EncapsulationProtocolVersion, short sin_family, ushort sin_port, uint sin_addr,
@@ -553,8 +547,7 @@ namespace LibEtherNetIPV2
             EH.Options = 0;
             EH.Length = (ushort)(cipService.Length);
 
-            string headerandCPF = EH.serialize();
-            return (headerandCPF + cipService);
+            return EH.serialize() + cipService;
         }
 
         public string CallServiceRequestCip(uint classId, uint instanceId, byte serviceId, string sParamData)
@@ -644,8 +637,7 @@ namespace LibEtherNetIPV2
 
             // Interface handle 0 and timeout 30 go in front of the CPF.
             // UnpackUnconnectedCpfMessage strips exactly these 4 + 2 bytes.
-            string unconnectedMessage = Serialize.pack("=L", 0) + Serialize.pack("=H", 30) + cpf.serialize();
-            return unconnectedMessage;
+            return Serialize.pack("=L", 0) + Serialize.pack("=H", 30) + cpf.serialize();
         }
 
         public string UnpackUnconnectedCpfMessage(string sCpfMessage)
@@ -701,8 +693,7 @@ namespace LibEtherNetIPV2
 
             // Same 4 + 2 byte prefix as the unconnected form, and UnpackConnectedCpfMessage strips
             // it the same way.
-            string connectedMessage = Serialize.pack("=L", 0) + Serialize.pack("=H", 30) + cpf.serialize();
-            return connectedMessage;
+            return Serialize.pack("=L", 0) + Serialize.pack("=H", 30) + cpf.serialize();
         }
 
         public string UnpackConnectedCpfMessage(string sCpfMessage)
