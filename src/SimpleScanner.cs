@@ -5,7 +5,7 @@ namespace LibEtherNetIPV2
 
     public class SimpleScanner
     {
-        #region Discovery2
+        #region Discovery (ListIdentity)
 
         public List<DeviceIdentity> DiscoverDevices(EipCommunication eipComm, string localIp, int timeout)
         {
@@ -142,7 +142,7 @@ namespace LibEtherNetIPV2
         };
 
         #endregion
-        #region Discovery3
+        #region ListServices
 
         public List<DeviceService> ListServices(EipCommunication eipComm, string localIp, string remoteIp, int timeout)
         {
@@ -216,7 +216,7 @@ namespace LibEtherNetIPV2
 
         #endregion
 
-        #region Discovery4
+        #region ListInterfaces
 
         public List<string> ListInterfaces(EipCommunication eipComm, string localIp, string remoteIp, int timeout)
         {
